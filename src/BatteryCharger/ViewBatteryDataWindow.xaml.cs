@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.IO;
 using HtmlAgilityPack;
 using System.Security.Cryptography;
-using BatteryCharger.Properties;
 using WPFLocalizeExtension.Extensions;
 
 namespace BatteryCharger
