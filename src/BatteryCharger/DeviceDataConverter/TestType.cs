@@ -422,7 +422,7 @@ namespace BatteryCharger.DeviceDataConverter
                     return "FORMAT_NO_SUPPORT";
                 }
 
-                ushort alreadyHaveId = batteryTest.getInsertLastId();
+                ushort alreadyHaveId = dicTypeName[type].getInsertLastId();
 
                 string sRowExpression = "(<tr id=\")(\\d){4}(\">[^>]+>[\\s]*" +
                         "<input [^\\s]+ [^\\s]+ id=\")(\\d{4})(\"[^>]+>[^>]+>[^>]+>[^>]+>[^>]+>[^>]+>[^>]+>[\\s]*)" +
@@ -447,7 +447,7 @@ namespace BatteryCharger.DeviceDataConverter
                 sHtml = sHtml.Replace("</body>", "");
                 sHtml = sHtml.Replace("</html>", "");
 
-                batteryTest.saveReportToFile(sHtml);
+                dicTypeName[type].saveReportToFile(sHtml);
 
                 return "SUCCEED";
             }
