@@ -33,13 +33,14 @@ namespace WPFLocalizeExtension.Engine
         /// </summary>
         public object GetLocalizedObject(string source, string dictionary, string key, CultureInfo culture)
         {
+            string sBaseName = source + "." + dictionary;
             ResourceManager objManager;
             lock (dicManager)
             {
-                if (!dicManager.TryGetValue(source + "." + dictionary, out objManager))
+                if (!dicManager.TryGetValue(sBaseName, out objManager))
                 {
-                    objManager = new ResourceManager(source + "." + dictionary, Assembly.Load(source));
-                    dicManager.Add(source + "." + dictionary, objManager);
+                    objManager = new ResourceManager(sBaseName, Assembly.Load(source));
+                    dicManager.Add(sBaseName, objManager);
                 }
             }
             return objManager.GetObject(key, culture);

@@ -38,6 +38,19 @@ namespace BatteryCharger
             btnUpdatePage.Opacity = bDetected ? 1.0 : 0.3;
         }
 
+        /// <summary>
+        /// While an update runs, detection pauses and the upload and report pages are dimmed.
+        /// </summary>
+        private void doSetUpdating(Boolean bUpdating)
+        {
+            bDoingBootloader = bUpdating;
+            DeviceCommand.Command.isUpdating = bUpdating;
+            btnRenewPage.IsEnabled = !bUpdating;
+            btnRenewPage.Opacity = bUpdating ? 0.3 : 1.0;
+            btnViewPage.IsEnabled = !bUpdating;
+            btnViewPage.Opacity = bUpdating ? 0.3 : 1.0;
+        }
+
         private void gotoRecievePage(object sender, MouseButtonEventArgs e)
         {
             Switcher.Switch(new RecieveBatteryDataWindow(RecieveBatteryDataWindow.CONTROL_TYPE.RECIEVE));
@@ -69,12 +82,7 @@ namespace BatteryCharger
                 {
                     return;
                 }
-                bDoingBootloader = true;
-                DeviceCommand.Command.isUpdating = true;
-                btnRenewPage.IsEnabled = false;
-                btnRenewPage.Opacity = 0.3;
-                btnViewPage.IsEnabled = false;
-                btnViewPage.Opacity = 0.3;
+                doSetUpdating(true);
                 BootloaderProgressBarWindow objProgressBarWindow = new BootloaderProgressBarWindow(this);
                 objProgressBarWindow.Show();
                 try
@@ -88,12 +96,7 @@ namespace BatteryCharger
                     Logger.e(ex.Message);
                     objProgressBarWindow.Hide();
                     PageControl.pageControlCloseDisable = false;
-                    DeviceCommand.Command.isUpdating = false;
-                    bDoingBootloader = false;
-                    btnRenewPage.IsEnabled = true;
-                    btnRenewPage.Opacity = 1.0;
-                    btnViewPage.IsEnabled = true;
-                    btnViewPage.Opacity = 1.0;
+                    doSetUpdating(false);
                     MessageBox.Show(ex.Message, Translator.getCurrentValue("resBootloaderFailTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
