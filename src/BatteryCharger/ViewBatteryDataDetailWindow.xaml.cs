@@ -664,11 +664,11 @@ namespace BatteryCharger
                             }
                             else
                             {
-                                string aExcelVersion = officeType.AssemblyQualifiedName;
-                                string strVerCutStr = "Version=";
-                                // Parses the two characters right after "Version=" as the version
-                                // number compared with Constance.availableExcelVersion.
-                                aExcelVersion = aExcelVersion.Substring(aExcelVersion.IndexOf(strVerCutStr) + strVerCutStr.Length, 2);
+                                // Excel's version is the number after the last dot of its current
+                                // ProgID (HKEY_CLASSES_ROOT\Excel.Application\CurVer, "Excel.Application.16"),
+                                // compared with Constance.availableExcelVersion.
+                                string aExcelVersion = (string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("Excel.Application\\CurVer").GetValue(null);
+                                aExcelVersion = aExcelVersion.Substring(aExcelVersion.LastIndexOf('.') + 1);
                                 int excelVersion = Convert.ToInt32(aExcelVersion);
                                 if (excelVersion < Constance.availableExcelVersion)
                                 {
