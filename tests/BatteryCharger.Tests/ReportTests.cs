@@ -199,8 +199,9 @@ namespace BatteryCharger.Tests
             }
             TestType.warrantyCode.saveReportToFile(sRow);
 
-            Assert.Equal("0011 ", getRows(readReport(TestType.warrantyCode), TestType.warrantyCode).First());
-            Assert.Equal(11, getRows(readReport(TestType.warrantyCode), TestType.warrantyCode).Length);
+            string[] arrRow = getRows(readReport(TestType.warrantyCode), TestType.warrantyCode);
+            Assert.Equal("0011 ", arrRow.First());
+            Assert.Equal(11, arrRow.Length);
         }
     }
 }
