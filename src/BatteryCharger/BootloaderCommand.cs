@@ -62,7 +62,7 @@ namespace BatteryCharger
                                 Logger.e(ex.ToString() + ",fail times = " + fail_count.ToString());
                             }
                         } while (bootloader_pnp_entity == null && fail_count < 150);
-                        if (fail_count >= 150)
+                        if (bootloader_pnp_entity == null)
                         {
                             Logger.e("fail to find bootloader when changing to bootloader mode ,fail times = " + fail_count.ToString());
                             throw new Exception("Can not find Bootloader. Please try again");
@@ -130,8 +130,10 @@ namespace BatteryCharger
                             if (elapsed_time >= 120)
                             {
                                 process.Kill();
+                                process.WaitForExit();
                             }
                             stm32return = process.ExitCode;
+                            process.Dispose();
                             // Only exit code 1 leads to another attempt, after a 1 s pause. Any
                             // other code, including 0, ends the loop, and at most 5 attempts are
                             // made.
@@ -148,10 +150,10 @@ namespace BatteryCharger
                         Logger.e("STM32_Programmer_CLI.exe return = " + stm32return.ToString());
                         if (stm32return == 0)
                         {
-                            // The reset result replaces the write result, so the flash-data step
-                            // below runs only when the reset also returned 0.
+                            // The reset result replaces the write result, so the end below and the
+                            // flash-data step run only when the reset also returned 0.
                             stm32return = ResetProgram(percent);
-                            if (flashFilePath == "")
+                            if (flashFilePath == "" && stm32return == 0)
                             {
                                 // With no flash data this finishes the bar from its current value
                                 // to 100 in 10 ms steps. For example, from 52 it takes 48 steps,
@@ -263,6 +265,7 @@ namespace BatteryCharger
                 if (quadprogress <= 0)
                 {
                     process.Kill();
+                    process.WaitForExit();
                 }
                 // Output is read in one piece only after the process has ended or been killed, and
                 // goes to the log.
@@ -270,6 +273,7 @@ namespace BatteryCharger
                 Logger.e("exe檔輸出內容:\n" + read_data);
 
                 resetreturn = process.ExitCode;
+                process.Dispose();
                 string elapsed_time = (System.DateTime.Now - start_time).TotalMilliseconds.ToString();
                 Console.WriteLine("reset耗時" + elapsed_time + "ms");
                 Logger.e("reset耗時" + elapsed_time + "ms");

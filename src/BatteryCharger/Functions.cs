@@ -46,9 +46,12 @@ namespace BatteryCharger
 
         public static BitmapImage makeImageToBlackWhite(string sFileName, out System.Drawing.Bitmap outBitmap)
         {
-            System.Drawing.Bitmap c = new System.Drawing.Bitmap(sFileName);
-
-            c = MakeGrayscale(c);
+            System.Drawing.Bitmap c;
+            // The file stays locked while its bitmap is open, so it is released once copied.
+            using (System.Drawing.Bitmap objOriginal = new System.Drawing.Bitmap(sFileName))
+            {
+                c = MakeGrayscale(objOriginal);
+            }
 
             MemoryStream memory = new MemoryStream();
 
@@ -139,13 +142,16 @@ namespace BatteryCharger
             byte[] totalByte = null;
             if (lstBytes.Count() > 0)
             {
-                totalByte = new byte[lstBytes.Count() * 48];
+                // The entries are one or two bytes long, so each is copied where the last ended.
+                totalByte = new byte[lstBytes.Sum(lstByte => lstByte.Length)];
 
+                int iOffset = 0;
                 for (int i = 0; i < lstBytes.Count(); ++i)
                 {
                     byte[] lstByte = lstBytes[i];
                     Console.WriteLine(lstByte.Length);
-                    lstByte.CopyTo(totalByte, i * lstByte.Length);
+                    lstByte.CopyTo(totalByte, iOffset);
+                    iOffset += lstByte.Length;
                 }
             }
             return totalByte;

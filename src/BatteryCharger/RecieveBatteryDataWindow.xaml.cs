@@ -352,6 +352,12 @@ namespace BatteryCharger
             {
                 Logger.e(ex.Message);
             }
+            catch (Exception ex)
+            {
+                // Unloading clears objDeviceCommand before it aborts this thread, so a poll in
+                // between ends the thread here.
+                Logger.e(ex.Message);
+            }
         }
 
         private void doSwitchImage()
@@ -400,6 +406,14 @@ namespace BatteryCharger
             catch (Exception ex)
             {
                 Logger.e(ex.Message);
+                // The download did not start, so the screen leaves the transfer state.
+                objDeviceCommand.didEndReceivedDate -= new DeviceCommand.Command.didEndReceivedDateByHTMLString(didEndReceive);
+                objDeviceCommand.didErrorReceivedDate -= new DeviceCommand.Command.didErrorDeceivedDate(didErrorReceive);
+                objDeviceCommand.didEmptyReceivedDate -= new DeviceCommand.Command.didEndReceivedDateEmpty(didEmptyReceive);
+                objDeviceCommand.didReceivedProgressDate -= new DeviceCommand.Command.didReceivedProgress(doReceivedData);
+                doEndTrasmissionImageShow();
+                btnGoBack.Opacity = 1;
+                btnGoBack.IsEnabled = true;
                 // The fixed code is shown with the exception message appended, so support can
                 // match the failure.
                 MessageBox.Show("Please contact your system provider (code : 0x354572)" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -485,6 +499,7 @@ namespace BatteryCharger
             // target and method, not on instance.
             objDeviceCommand.didEndReceivedDate -= new DeviceCommand.Command.didEndReceivedDateByHTMLString(doEndSendDecodeData);
             objDeviceCommand.didErrorReceivedDate -= new DeviceCommand.Command.didErrorDeceivedDate(doErrorSendDecodeData);
+            objDeviceCommand.didReceivedProgressDate -= new DeviceCommand.Command.didReceivedProgress(doReceivedData);
             // Invoke blocks until the controls are reset, so the message box below appears only
             // after the transfer view is hidden.
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
@@ -505,6 +520,7 @@ namespace BatteryCharger
             {
                 objDeviceCommand.didEndReceivedDate -= new DeviceCommand.Command.didEndReceivedDateByHTMLString(doEndSendDecodeData);
                 objDeviceCommand.didErrorReceivedDate -= new DeviceCommand.Command.didErrorDeceivedDate(doErrorSendDecodeData);
+                objDeviceCommand.didReceivedProgressDate -= new DeviceCommand.Command.didReceivedProgress(doReceivedData);
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     doEndTrasmissionImageShow();
@@ -753,6 +769,8 @@ namespace BatteryCharger
         {
             try
             {
+                // Every visit makes a new screen, so this one lets go of the dispatcher here.
+                this.Dispatcher.ShutdownStarted -= new System.EventHandler(Dispatcher_ShutdownStarted);
                 objDeviceCommand.Dispose();
                 objDeviceCommand = null;
                 if (objConnectedDeviceThread != null)

@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.IO;
+using System.Text;
 using BatteryCharger;
 using Xunit;
 
@@ -17,6 +20,25 @@ namespace BatteryCharger.Tests
             Assert.NotEqual(sDatabase, sFile);
             Assert.Equal(sDatabase, Functions.Decrypt(sFile));
             Assert.Throws<ArgumentNullException>(() => Functions.Decrypt(""));
+        }
+
+        [Fact]
+        public void PrintTitleBytesAreTheTextFileWithoutLineBreaks()
+        {
+            string sFile = Path.GetTempFileName();
+            using (Bitmap objBitmap = new Bitmap(16, 1))
+            {
+                for (int x = 0; x < 16; x++)
+                {
+                    objBitmap.SetPixel(x, 0, x < 8 ? Color.Black : Color.White);
+                }
+
+                byte[] arrBytes = Functions.PRIBmptoTxt(objBitmap, sFile);
+
+                Assert.Equal("5555\r\nFF00\r\n5555", File.ReadAllText(sFile));
+                Assert.Equal("5555FF005555", Encoding.ASCII.GetString(arrBytes));
+            }
+            File.Delete(sFile);
         }
     }
 }

@@ -145,88 +145,114 @@ namespace BatteryCharger.DeviceCommand
                 sData = sData.Replace(Environment.NewLine, "");
                 Thread tSendData = new Thread(() =>
                 {
-                    if (sComPortName == null || sComPortName.Length == 0)
+                    try
                     {
-                        Logger.e("com port is not detection");
-                        throw new IOException("com port not avaliable");
-                    }
-                    objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
-                    if (!objPort.IsOpen)
-                    {
-                        objPort.Open();
-                    }
-                    sReceiveString = null;
-                    if (objPort.IsOpen)
-                    {
-                        iCMD = COMMAND_TYPE.COMMAND_TYPE_SEND_DATA;
-                        objPort.Write(RENEW_DATE_COMMAND.ToString());
-                        string sReceiveString2 = objPort.ReadExisting();
-                        int trycount = 0;
-
-                        // Each read replaces the previous one, so the echoed 'b' must be the last
-                        // character of a single chunk. Gives up after more than
-                        // SEND_DATA_RETRY_TIMES polls, 500 ms apart.
-                        while (sReceiveString2.Length == 0 || !sReceiveString2.Last().Equals(RENEW_DATE_COMMAND))
+                        if (sComPortName == null || sComPortName.Length == 0)
                         {
-                            sReceiveString2 = objPort.ReadExisting();
-                            if (trycount > Constance.SEND_DATA_RETRY_TIMES)
-                            {
-                                if (didErrorReceivedDate != null)
-                                {
-                                    Logger.e("error device not return accept charactor");
-                                    didErrorReceivedDate("error device not return accept charactor");
-                                }
-                                return;
-                            }
-                            Thread.Sleep(500);
-                            ++trycount;
+                            Logger.e("com port is not detection");
+                            throw new IOException("com port not avaliable");
                         }
-
-                        //trans sData
-                        int i = 0;
-                        Console.WriteLine(sData.Split('!').Count());
-                        // Split also counts the piece after the last '!', so for "A!B!" totalCnt
-                        // is 3 and the progress after both separators is 67.
-                        var totalCnt = sData.Split('!').Count();
-                        while (i < sData.Length)
+                        objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                        if (!objPort.IsOpen)
                         {
-                            objPort.Write(sData.Substring(i, 1));
-                            if (sData.Substring(i, 1) == "!")
-                            {
-                                ++iLineNumber;
-                                int percentage = Convert.ToInt16((double)iLineNumber / totalCnt * 100);
-                                if (didReceivedProgressDate != null)
-                                {
-                                    didReceivedProgressDate(percentage);//进度条 2021.5.5
-                                }
+                            objPort.Open();
+                        }
+                        sReceiveString = null;
+                        if (objPort.IsOpen)
+                        {
+                            iCMD = COMMAND_TYPE.COMMAND_TYPE_SEND_DATA;
+                            objPort.Write(RENEW_DATE_COMMAND.ToString());
+                            string sReceiveString2 = objPort.ReadExisting();
+                            int trycount = 0;
 
+                            // Each read replaces the previous one, so the echoed 'b' must be the last
+                            // character of a single chunk. Gives up after more than
+                            // SEND_DATA_RETRY_TIMES polls, 500 ms apart.
+                            while (sReceiveString2.Length == 0 || !sReceiveString2.Last().Equals(RENEW_DATE_COMMAND))
+                            {
                                 sReceiveString2 = objPort.ReadExisting();
-                                // The read must be exactly "&"; extra characters in the same chunk
-                                // keep it polling every 100 ms.
-                                while (sReceiveString2.Length == 0 || sReceiveString2 != "&")
+                                if (trycount > Constance.SEND_DATA_RETRY_TIMES)
                                 {
-                                    Thread.Sleep(100);
-                                    sReceiveString2 = objPort.ReadExisting();
+                                    objPort.Close();
+                                    isStartTransmission = false;
+                                    if (didErrorReceivedDate != null)
+                                    {
+                                        Logger.e("error device not return accept charactor");
+                                        didErrorReceivedDate("error device not return accept charactor");
+                                    }
+                                    return;
                                 }
+                                Thread.Sleep(500);
+                                ++trycount;
                             }
-                            
-                            ++i;
-                        }
 
-                        // iLineNumber is static and shared with download progress, so it is reset
-                        // after a complete transfer.
-                        iLineNumber = 0;
-                        objPort.Close();
-                        isStartTransmission = false;
-                        if (didEndReceivedDate != null)
+                            //trans sData
+                            int i = 0;
+                            Console.WriteLine(sData.Split('!').Count());
+                            // Split also counts the piece after the last '!', so for "A!B!" totalCnt
+                            // is 3 and the progress after both separators is 67.
+                            var totalCnt = sData.Split('!').Count();
+                            while (i < sData.Length)
+                            {
+                                objPort.Write(sData.Substring(i, 1));
+                                if (sData.Substring(i, 1) == "!")
+                                {
+                                    ++iLineNumber;
+                                    int percentage = Convert.ToInt16((double)iLineNumber / totalCnt * 100);
+                                    if (didReceivedProgressDate != null)
+                                    {
+                                        didReceivedProgressDate(percentage);//进度条 2021.5.5
+                                    }
+
+                                    sReceiveString2 = objPort.ReadExisting();
+                                    // Polls every 100 ms until a read holds the "&", and gives up
+                                    // after 100 polls, about 10 s.
+                                    trycount = 0;
+                                    while (sReceiveString2.Length == 0 || !sReceiveString2.Contains("&"))
+                                    {
+                                        if (++trycount > 100)
+                                        {
+                                            throw new IOException("error device not return accept charactor");
+                                        }
+                                        Thread.Sleep(100);
+                                        sReceiveString2 = objPort.ReadExisting();
+                                    }
+                                }
+                            
+                                ++i;
+                            }
+
+                            // iLineNumber is static and shared with download progress, so it is reset
+                            // after a complete transfer.
+                            iLineNumber = 0;
+                            objPort.Close();
+                            isStartTransmission = false;
+                            if (didEndReceivedDate != null)
+                            {
+                                didEndReceivedDate(true);
+                            }
+                        }
+                        else
                         {
-                            didEndReceivedDate(true);
+                            Logger.e("device port is not open");
+                            throw new IOException("device port is not open");
                         }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        Logger.e("device port is not open");
-                        throw new IOException("device port is not open");
+                        // A port that is missing, busy or stops answering ends the upload here: the
+                        // port is released and the screen learns of it through the error event.
+                        Logger.e(ex.Message);
+                        if (objPort != null && objPort.IsOpen)
+                        {
+                            objPort.Close();
+                        }
+                        iLineNumber = 0;
+                        isStartTransmission = false;
+                        if (didErrorReceivedDate != null)
+                        {
+                            didErrorReceivedDate(ex.Message);
+                        }
                     }
                 });
                 // A background thread does not keep the process alive at exit.
@@ -254,13 +280,14 @@ namespace BatteryCharger.DeviceCommand
         /// <summary>
         /// Sends 'a' and returns at once. The records arrive through cbPortDataReceived, which
         /// closes the port and raises didEndReceivedDate or didEmptyReceivedDate. Needs a port name
-        /// set by isDeviceAvailable or RewriteFlash.
+        /// set by isDeviceAvailable or RewriteFlash; without one didErrorReceivedDate is raised, as
+        /// for any IOException here.
         /// </summary>
         public void getDeviceTestData()
         {
             try
             {
-                if (sComPortName.Length == 0)
+                if (sComPortName == null || sComPortName.Length == 0)
                 {
                     Logger.e("com port is not detection");
                     throw new IOException("com port not avaliable");
@@ -285,6 +312,10 @@ namespace BatteryCharger.DeviceCommand
             catch (IOException ex)
             {
                 Logger.e(ex.Message);
+                if (didErrorReceivedDate != null)
+                {
+                    didErrorReceivedDate(ex.Message);
+                }
             }
         }
 
@@ -336,6 +367,7 @@ namespace BatteryCharger.DeviceCommand
                         objPort.Write(CHANGE_TO_BOOTLOADER_MODE_COMMAND + bootLoaderStartAddr);
                         objPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                         Logger.e("try to close serial port after 'd'");
+                        objPort.Close();
                         Logger.e("close serial port success");
                         return true;
                     }
@@ -349,6 +381,10 @@ namespace BatteryCharger.DeviceCommand
             catch (IOException ex)
             {
                 Logger.e(ex.Message);
+                if (objPort != null && objPort.IsOpen)
+                {
+                    objPort.Close();
+                }
                 return false;
             }
             
@@ -514,6 +550,7 @@ namespace BatteryCharger.DeviceCommand
                         else
                         {
                             Logger.i("arrResult[0]:" + arrResult[0] + "does not contains AE10000");
+                            objTmpCOMPort.Close();
                             continue;
                         }
 
@@ -565,12 +602,20 @@ namespace BatteryCharger.DeviceCommand
                     objPort.Write(ERASE_DEVICE_DATA_COMMAND);
 
                     // ReadTimeout applies only to blocking reads. ReadExisting returns at once, so
-                    // the loop below does the waiting, every 500 ms until a read ends in '@'.
+                    // the loop below does the waiting, every 500 ms until a read ends in '@', and
+                    // gives up after 200 polls, about 100 s as erasePrintTitle waits.
                     objPort.ReadTimeout = 2000;
                     string haha = objPort.ReadExisting();
 
+                    int trycount = 0;
                     while (haha.Length == 0 || !haha.Last().Equals('@'))
                     {
+                        if (++trycount > 200)
+                        {
+                            objPort.Close();
+                            Logger.e("error device not return accept charactor");
+                            return false;
+                        }
                         Thread.Sleep(500);
                         haha = objPort.ReadExisting();
                     }
@@ -592,7 +637,7 @@ namespace BatteryCharger.DeviceCommand
             }
         }
 
-        protected void Convert2HTMLAndSave(string sCSVString)
+        protected bool Convert2HTMLAndSave(string sCSVString)
         {
             try
             {
@@ -646,11 +691,12 @@ namespace BatteryCharger.DeviceCommand
                     }
                 }
 
-
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
+                return false;
             }
         }
         #region callback function
@@ -739,11 +785,16 @@ namespace BatteryCharger.DeviceCommand
                                     didEmptyReceivedDate();
                                 }
                             }
-                            else
+                            else if (this.Convert2HTMLAndSave(sReceiveString))
                             {
-                                this.Convert2HTMLAndSave(sReceiveString);
                                 if(didEndReceivedDate != null)
                                     didEndReceivedDate(true);
+                            }
+                            // Reports that could not be saved are no success: the screen does not
+                            // offer to erase the tester.
+                            else if (didErrorReceivedDate != null)
+                            {
+                                didErrorReceivedDate("reports not saved");
                             }
                             break;
                     }
@@ -811,10 +862,16 @@ namespace BatteryCharger.DeviceCommand
                             objPort.Write(between, 0, between.Length);
 
                             sReceiveString2 = objPort.ReadExisting();
+                            // Each reply is polled every 100 ms until a read holds it, for at most
+                            // 100 polls, about 10 s.
                             trycount = 0;
                             Thread.Sleep(50);
-                            while (sReceiveString2.Length == 0 || sReceiveString2 != "&")
+                            while (sReceiveString2.Length == 0 || !sReceiveString2.Contains("&"))
                             {
+                                if (++trycount > 100)
+                                {
+                                    throw new IOException("error device not return accept charactor");
+                                }
                                 Thread.Sleep(100);
                                 sReceiveString2 = objPort.ReadExisting();
                             }
@@ -854,8 +911,13 @@ namespace BatteryCharger.DeviceCommand
 
                                 Thread.Sleep(50);
                                 sReceiveString2 = objPort.ReadExisting();
-                                while (sReceiveString2.Length == 0 || sReceiveString2 != "&")
+                                trycount = 0;
+                                while (sReceiveString2.Length == 0 || !sReceiveString2.Contains("&"))
                                 {
+                                    if (++trycount > 100)
+                                    {
+                                        throw new IOException("error device not return accept charactor");
+                                    }
                                     Thread.Sleep(100);
                                     sReceiveString2 = objPort.ReadExisting();
                                 }
@@ -864,8 +926,13 @@ namespace BatteryCharger.DeviceCommand
                             objPort.Write("@");
                             Thread.Sleep(50);
                             sReceiveString2 = objPort.ReadExisting();
-                            while (sReceiveString2.Length == 0 || sReceiveString2 != "#")
+                            trycount = 0;
+                            while (sReceiveString2.Length == 0 || !sReceiveString2.Contains("#"))
                             {
+                                if (++trycount > 100)
+                                {
+                                    throw new IOException("error device not return accept charactor");
+                                }
                                 Thread.Sleep(100);
                                 sReceiveString2 = objPort.ReadExisting();
                             }
@@ -881,9 +948,13 @@ namespace BatteryCharger.DeviceCommand
                             throw new IOException("device port is not open");
                         }
                     }
-                    catch (IOException ex)
+                    catch (Exception ex)
                     {
                         Logger.e(ex.Message);
+                        if (objPort != null && objPort.IsOpen)
+                        {
+                            objPort.Close();
+                        }
                         Console.WriteLine("在這爆" + new StackTrace(true).GetFrame(0).GetFileLineNumber()); //2021.5.5
                         if (didErrorReceivedDate != null)
                         {
@@ -944,6 +1015,7 @@ namespace BatteryCharger.DeviceCommand
                     {
                         if (trycount > 100)
                         {
+                            objPort.Close();
                             Logger.e("error device not return accept characto, response = {0}", haha);
                             if (didErrorReceivedDate != null)
                             {
