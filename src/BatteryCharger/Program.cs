@@ -121,8 +121,10 @@ namespace BatteryCharger
             }
             catch (Exception ex)
             {
-                // Any unhandled startup or run exception ends the process with exit code 0.
-                Environment.Exit(0);
+                // Any unhandled startup or run exception is logged and ends the process with exit
+                // code 1.
+                Logger.e(ex.ToString());
+                Environment.Exit(1);
             }
 
 
@@ -142,11 +144,11 @@ namespace BatteryCharger
             foreach (AssemblyName asmName in referencedAssemblies)
             {
                 // Compares only the simple name before the first comma, so any version or culture
-                // of a referenced assembly resolves to the same file; a name without a comma makes
-                // Substring throw.
-                if (asmName.FullName.Substring(0, asmName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                // of a referenced assembly resolves to the same file; a name without a comma is
+                // the simple name itself.
+                if (asmName.FullName.Substring(0, asmName.FullName.IndexOf(",")) == args.Name.Split(',')[0])
                 {
-                    folder_p = commonFolder + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                    folder_p = commonFolder + args.Name.Split(',')[0] + ".dll";
                     break;
                 }
             }

@@ -89,6 +89,7 @@ namespace BatteryCharger
         }
         public void clearMutex()
         {
+            objMutex.Dispose();
             objMutex = null;
         }
         public Boolean canUse()
@@ -283,9 +284,11 @@ namespace BatteryCharger
                     // opening <tr> and anything before the number stay as saved.
                     theReportHtml = theReportHtml.Replace(aMatch.ToString().Substring(idindex1), warrantyCodeHtml.Substring(idindex2));
                 }
-                // The rebuilt report is written to the saved file before the view is reloaded.
+                // The rebuilt report is written to the saved file before the view is reloaded, and
+                // kept in sHtml for searching and clearing the search.
                 File.WriteAllText(Functions.createApplicationFolder() + DeviceDataConverter.TestType.warrantyCode.saveFileName, theReportHtml);
-                wbResultView.NavigateToString(DeviceDataConverter.TestType.warrantyCode.getReportHTML());
+                sHtml = DeviceDataConverter.TestType.warrantyCode.getReportHTML();
+                wbResultView.NavigateToString(sHtml);
             }
         }
 
@@ -358,9 +361,9 @@ namespace BatteryCharger
                         warrantyCodeHtml = warrantyCodeHtml.Replace("<{$" + s + "}>", "");
                     }
                 }
-                // Field offsets below count from the most significant bit of a 96-bit string.
-                // PadLeft only adds leading zeros and never shortens a wider string.
-                string theBigIntBinaryString = BigIntToBinaryString(bigint).PadLeft(96, '0');
+                // Field offsets below count from the most significant bit of a 96-bit string. The
+                // sign '0' that BigIntToBinaryString puts before a set top bit is trimmed first.
+                string theBigIntBinaryString = BigIntToBinaryString(bigint).TrimStart('0').PadLeft(96, '0');
 
                 // Bits 89–91 times 10, so 0 to 70 °C.
                 warrantyCodeHtml = warrantyCodeHtml.Replace("<{$TEMPERATURE}>", (Convert.ToInt32(theBigIntBinaryString.Substring(89, 3), 2) * 10).ToString() + "°C");
@@ -513,8 +516,8 @@ namespace BatteryCharger
             var base2 = Convert.ToString(bytes[idx], 2);
 
             // The top byte is written unpadded, and every later byte is padded to eight digits so
-            // inner zeros survive. TransformWarrantyCode pads to 96 bits, so an extra leading '0'
-            // does not move its offsets.
+            // inner zeros survive. A positive number gets a leading sign '0' when its top bit is
+            // set.
             if (base2[0] != '0' && bigint.Sign == 1) // Ensure high-order bit is prepended.
                 bigIntBinaryString.Append('0');
 
@@ -642,11 +645,12 @@ namespace BatteryCharger
                     dialog.Filter = Constance.IMPORT_EXPORT_FILE_EXT;
                     dialog.FilterIndex = 1;
                     if (path != null)
-                        dialog.FileName = Path.GetDirectoryName(path).ToString();
+                        dialog.InitialDirectory = Path.GetDirectoryName(path).ToString();
                     dialog.FileName = "file name";
                     dialog.OverwritePrompt = true;
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
+                        File.WriteAllText(recordPath, dialog.FileName);
                         // Filter indexes are 1-based and follow the order in
                         // Constance.IMPORT_EXPORT_FILE_EXT: 1 is HTML, 2 is Excel and anything
                         // else is PDF.
@@ -862,7 +866,9 @@ namespace BatteryCharger
                 sHtml = sHtml.Replace("<{$" + s + "}>", "");
             }
             DeviceDataConverter.TestType.warrantyCode.saveReportToFile(sHtml);
-            wbResultView.NavigateToString(DeviceDataConverter.TestType.warrantyCode.getReportHTML());
+            // sHtml held only the new row; it holds the whole report again for the search.
+            sHtml = DeviceDataConverter.TestType.warrantyCode.getReportHTML();
+            wbResultView.NavigateToString(sHtml);
         }
         #region do select function
         /// <summary>
@@ -907,6 +913,8 @@ namespace BatteryCharger
         #endregion
         private void doWindowClose(object sender, EventArgs e)
         {
+            // The named mutex lives while any handle is open, so this one is closed here.
+            objMutex.Dispose();
             objMutex = null;
         }
     }

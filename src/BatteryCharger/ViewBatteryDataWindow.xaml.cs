@@ -603,6 +603,8 @@ namespace BatteryCharger
                     mAlertThread.Abort();
                     mAlertThread = null;
                 }
+                // An aborted import never reaches its own removal of the progress handler.
+                DeviceDataConverter.TestType.didProcessImportData -= new DeviceDataConverter.TestType.didProcessImport(didProcessData);
             }
             catch (ThreadAbortException ex)
             {
@@ -627,6 +629,8 @@ namespace BatteryCharger
                     mAlertThread.Abort();
                     mAlertThread = null;
                 }
+                // An aborted import never reaches its own removal of the progress handler.
+                DeviceDataConverter.TestType.didProcessImportData -= new DeviceDataConverter.TestType.didProcessImport(didProcessData);
             }
             catch (ThreadAbortException ex)
             {

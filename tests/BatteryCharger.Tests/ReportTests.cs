@@ -20,13 +20,14 @@ namespace BatteryCharger.Tests
         const string BATTERY_3 = "0,BAC03,VIN125,6,2024/03/07 09:30:00,SN01,123,5,1200,5,0600,0300,1100,1210,010,120,200,060,12000,0,GHI,0";
         const string SYSTEM_1 = "2,BAC04,VIN456,2024/03/06 11:00:00,SN02,201,2,0960,2,1420,1,0030,2,1380,0220";
         const string SYSTEM_2 = "2,BAC05,VIN457,2024/03/06 12:00:00,SN02,201,1,0850,3,1510,2,0010,0,----,0230";
+        const string IN_VEHICLE_1 = "5,0,1,4,1268,0,0,0600,0550,0420,0,090,080,1,0980,2,1410,2,1390,2,0020,1,24,03,08,14,05,06";
 
         private readonly string sFolder;
 
         public ReportTests()
         {
-            // The conversions parse dates with the current culture's '/' separator, and TestType
-            // reads its templates from the current directory, beside the program.
+            // The conversions write numbers in the current culture's format, and TestType reads its
+            // templates from the current directory, beside the program.
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             sFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
@@ -94,7 +95,7 @@ namespace BatteryCharger.Tests
         [Fact]
         public void DownloadSavesEachTypeIntoItsReportAndMergesTheNextDownloadAbove()
         {
-            doSaveDeviceReply(makeDeviceReply(BATTERY_1, SYSTEM_1, BATTERY_2));
+            doSaveDeviceReply(makeDeviceReply(BATTERY_1, SYSTEM_1, IN_VEHICLE_1, BATTERY_2));
 
             string sBattery = readReport(TestType.batteryTest);
             Assert.Equal(new[] { "0002 BAC02", "0001 BAC01" }, getRows(sBattery, TestType.batteryTest));
@@ -112,6 +113,13 @@ namespace BatteryCharger.Tests
                     "NORMAL", "9.6V", "NORMAL", "14.2V", "LOW", "0.3V", "NORMAL", "13.8V", "22°C",
                 },
                 getCellTexts(readReport(TestType.systemTest), "0001", TestType.systemTest));
+            Assert.Equal(new[]
+                {
+                    "0001", "IN VEHICLE TEST REPORT", "START STOP", "SS-AGM", "N/A", "N/A", "4.2mΩ", "N/A",
+                    "9.8V", "NORMAL", "14.1V", "NORMAL", "13.9V", "NORMAL", "0.2V", "LOW",
+                },
+                getCellTexts(readReport(TestType.inVehicleTest), "0001", TestType.inVehicleTest));
+            Assert.Contains(">N/A<br />550CCA<", readReport(TestType.inVehicleTest));
 
             // The tester still holds BATTERY_2 when it was not erased: only BATTERY_3 is new.
             doSaveDeviceReply(makeDeviceReply(BATTERY_2, BATTERY_3));
@@ -123,6 +131,16 @@ namespace BatteryCharger.Tests
             // Rows alternate their colour by number: odd rows light, even rows dark.
             Assert.Equal(new[] { "#e9e9e9", "#d5d5d5", "#e9e9e9" },
                 Regex.Matches(sBattery, "<tr id=\"\\d{4}\">\\s*<td[^>]*background-color:(#\\w{6})").Cast<Match>().Select(match => match.Groups[1].Value));
+        }
+
+        [Fact]
+        public void DownloadReadsTheTestersDatesInAnyCulture()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+
+            string sRow = TestType.batteryTest.ConvertRawData(BATTERY_1);
+
+            Assert.Contains(">2024/04/04 10:20:30<", sRow);
         }
 
         [Fact]

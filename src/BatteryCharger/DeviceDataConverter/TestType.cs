@@ -228,11 +228,11 @@ namespace BatteryCharger.DeviceDataConverter
                 {
                     string sThemeHtml = getThemeHTML();
 
-                    sHtml = resortReportData(sHtml, iTagEndCount);
-
                     sThemeHtml = sThemeHtml.Replace("<{$CONTENT}>", sHtml);
                     sThemeHtml = sThemeHtml.Replace("<{$IMAGE_URL}>", Functions.EscapeToCssUrl(Constance.BATTERYTESTER_SAVE_FOLDER) 
                         + Functions.EscapeToCssUrl(Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER));
+
+                    sThemeHtml = resortReportData(sThemeHtml, iTagEndCount);
 
                     File.WriteAllText(sFilePath, sThemeHtml);
                 }
@@ -296,7 +296,7 @@ namespace BatteryCharger.DeviceDataConverter
 
                     string oriText = "(<tr id=\".{4}\">.*</tr>)";
 
-                    string sResult = Regex.Replace(sExistsHtml, oriText, sInclude + "$1");
+                    string sResult = Regex.Replace(sExistsHtml, oriText, sInclude.Replace("$", "$$") + "$1");
                     sResult = resetColor(sResult, iTagEndCount);
 
                     File.WriteAllText(sFilePath, sResult);
@@ -524,9 +524,9 @@ namespace BatteryCharger.DeviceDataConverter
                     case "NEXT_MAINTENANCE_CHARGE_DATE":
                         string dateTimeFormat = "yyyy/MM/dd HH:mm:ss";
                         DateTime tempDate = DateTime.ParseExact(dic["date_time"], dateTimeFormat,
-                            System.Globalization.CultureInfo.CurrentCulture);
+                            System.Globalization.CultureInfo.InvariantCulture);
                         tempDate = tempDate.AddDays(30);
-                        toString = tempDate.ToString("yyyy/MM/dd HH:mm:ss");
+                        toString = tempDate.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "BATTERY_CONDITION":
                         if (dic["battery_condition"] == "0") toString = "GOOD & PASS";
@@ -795,8 +795,8 @@ namespace BatteryCharger.DeviceDataConverter
                 columnNumber = 21,
                 rawDataColumns = new string[]
                 {
-                 "test_type" , "test_result", "system_type", "battery_type", "test_volt", "rate",
-                 "jis", "set_cca" , "test_cca", "ir" , "nothing" , "soh" , "soc" , "test_code",
+                 "test_type" , "test_result", "system_type", "battery_type", "test_volt", "rating",
+                 "jis", "set_cca" , "tested_cca", "ir" , "nothing" , "soh" , "soc" , "test_code",
                   "cranking_volt" , "cranking_result" , "idle_volt", "idle_result", "load_volt",
                   "load_result", "ripple_volt", "ripple_result", "year", "month", "day",  "hour",
                   "min" , "sec"
@@ -845,7 +845,7 @@ namespace BatteryCharger.DeviceDataConverter
                 { 0, batteryTest },
                 { 2, systemTest },
                 { 1, systemTest },
-                { 5, warrantyCode },
+                { 5, inVehicleTest },
                 { 6, warrantyCode },
             };
 
