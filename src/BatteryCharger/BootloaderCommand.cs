@@ -118,7 +118,7 @@ namespace BatteryCharger
                                     if (quadprogress < 50)
                                     {
                                         quadprogress++;
-                                        percent = Convert.ToInt16(quadprogress);
+                                        percent = quadprogress;
                                         Console.WriteLine("主程式" + percent.ToString() + "%");
                                         didBootloaderModeProgress(percent);
                                         Thread.Sleep(500);
@@ -226,7 +226,6 @@ namespace BatteryCharger
         /// <param name="startPercent"></param>
         public int ResetProgram(int startPercent)
         {
-            int percent = 0;
             int resetreturn = 0;
             try
             {

@@ -47,16 +47,15 @@ namespace BatteryCharger
 
         public void ExtractZipFile(string objOpenFilePath)
         {
-            string zipToUnpack = objOpenFilePath;
             string unpackDirectory = Constance.BATTERYTESTER_SAVE_FOLDER;
             // The folder is made absolute so the prefix check below compares like with like.
             unpackDirectory = Path.GetFullPath(unpackDirectory);
-            using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(zipToUnpack))
+            using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(objOpenFilePath))
             {
                 zip.Password = Constance.ZIP_Password;
-                int doit = 0;
+                int extractCount = 0;
                 String mainfilepath = "";
-                String flashfoilepath = "";
+                String flashfilepath = "";
                 foreach (Ionic.Zip.ZipEntry e in zip)
                 {
                     if (e.FileName.EndsWith(".bin", StringComparison.OrdinalIgnoreCase))
@@ -70,18 +69,18 @@ namespace BatteryCharger
                             {
                                 // Entries containing the key name and "FLS" are flash data, and
                                 // other key-name entries are the main program. If several match,
-                                // the last one extracted wins, and doit counts them all.
+                                // the last one extracted wins, and extractCount counts them all.
                                 if (e.FileName.Contains(Constance.ZIP_KEY_NAME) && e.FileName.Contains("FLS"))
                                 {
                                     e.Extract(unpackDirectory, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
-                                    flashfoilepath = realFullPath;
-                                    doit++;
+                                    flashfilepath = realFullPath;
+                                    extractCount++;
                                 }
                                 else if (e.FileName.Contains(Constance.ZIP_KEY_NAME) && !e.FileName.Contains("FLS"))
                                 {
                                     e.Extract(unpackDirectory, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                                     mainfilepath = realFullPath;
-                                    doit++;
+                                    extractCount++;
                                 }
                             }
                             catch (Exception ex)
@@ -95,7 +94,7 @@ namespace BatteryCharger
                 }
                 // A main program is required. A zip with only flash data is treated as having no
                 // usable file.
-                if (doit == 0 || mainfilepath == "")
+                if (extractCount == 0 || mainfilepath == "")
                 {
                     didErrorExport(Translator.getCurrentValue("resCannotFindAnyFile"));
                 }
@@ -103,7 +102,7 @@ namespace BatteryCharger
                 {
                     // ChangeToBootloadMode only starts a thread and returns, so the zip is
                     // disposed right away. The extracted files on disk are used afterwards.
-                    DoChangeToBootloadMode(mainfilepath, flashfoilepath);
+                    DoChangeToBootloadMode(mainfilepath, flashfilepath);
                 }
             }
 
@@ -115,7 +114,6 @@ namespace BatteryCharger
             objBootloaderCommand.didBootloaderModeProgress += new BootloaderCommand.didChangeToBootloaderModeProgress(doExportData);
             objBootloaderCommand.didEndBootloaderMode += new BootloaderCommand.didEndChangeToBootloaderMode(didEndExport);
             objBootloaderCommand.didErrorBootloaderMode += new BootloaderCommand.didErrorChangeToBootloaderMode(didErrorExport);
-            BootloaderCommand.didChangeToBootloaderModeProgress d = new BootloaderCommand.didChangeToBootloaderModeProgress(doExportData);
             objBootloaderCommand.ChangeToBootloadMode(mainProgramFilePath, flashFilePath);
         }
         /// <summary>
@@ -171,16 +169,13 @@ namespace BatteryCharger
 
                 // Show blocks, so the main window's buttons are re-enabled only after the user
                 // dismisses the message.
-                MessageBoxResult mResult = MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 DeviceCommand.Command.isUpdating = false;
                 mMainWindow.bDoingBootloader = false;
                 mMainWindow.btnRenewPage.IsEnabled = true;
                 mMainWindow.btnRenewPage.Opacity = 1.0;
                 mMainWindow.btnViewPage.IsEnabled = true;
                 mMainWindow.btnViewPage.Opacity = 1.0;
-
-                string deviceName = "Stellaris Device Firmware Upgrade";
-                string query = string.Format("select * from {0}", deviceName);
             }));
         }
         /// <summary>
@@ -204,7 +199,7 @@ namespace BatteryCharger
                 caption = Translator.getCurrentValue("resBootloaderFailTitle");
                 messageBoxText = sMessage;
 
-                MessageBoxResult mResult = MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Error);
                 DeviceCommand.Command.isUpdating = false;
                 mMainWindow.bDoingBootloader = false;
                 mMainWindow.btnRenewPage.IsEnabled = true;

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Windows.Media.Imaging;
 using System.Drawing;
-using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -46,18 +45,18 @@ namespace BatteryCharger
 
         public static BitmapImage makeImageToBlackWhite(string sFileName, out System.Drawing.Bitmap outBitmap)
         {
-            System.Drawing.Bitmap c;
+            System.Drawing.Bitmap objGrayscale;
             // The file stays locked while its bitmap is open, so it is released once copied.
             using (System.Drawing.Bitmap objOriginal = new System.Drawing.Bitmap(sFileName))
             {
-                c = MakeGrayscale(objOriginal);
+                objGrayscale = MakeGrayscale(objOriginal);
             }
 
             MemoryStream memory = new MemoryStream();
 
-            c.Save(memory, System.Drawing.Imaging.ImageFormat.Jpeg);
+            objGrayscale.Save(memory, System.Drawing.Imaging.ImageFormat.Jpeg);
 
-            outBitmap = c;
+            outBitmap = objGrayscale;
 
             BitmapImage image = new BitmapImage();
             image.BeginInit();
@@ -120,8 +119,8 @@ namespace BatteryCharger
                     if (byteValue == 0)//한바이트가 다 채워지면 string으로 추가
                     {
                         string sHex = Convert.ToString(lor, 16).ToUpper().PadLeft(2, '0');
-                        lstBytes.Add(System.Text.Encoding.ASCII.GetBytes(Convert.ToString(lor, 16).ToUpper().PadLeft(2, '0')));
-                        sw.Write(Convert.ToString(lor, 16).ToUpper().PadLeft(2, '0'));
+                        lstBytes.Add(System.Text.Encoding.ASCII.GetBytes(sHex));
+                        sw.Write(sHex);
                         lor = 0;
                         gray = 0;
                         byteValue = 7;
@@ -182,7 +181,6 @@ namespace BatteryCharger
 
                     for (int i = 0; i < pArray.Length; i += 8)
                     {
-                        BitArray tempArray = new BitArray(new bool[] { pArray[i], pArray[i + 1], pArray[i + 2], pArray[i + 3], pArray[i + 4], pArray[i + 5], pArray[i + 6], pArray[i + 7] });
                         uint gray;
                         uint lor = 0;
 
@@ -194,9 +192,7 @@ namespace BatteryCharger
                                 lor += gray;
                             }
                         }
-                        byte[] bytesInt32 = BitConverter.GetBytes(lor);
-                        byte aByte = bytesInt32[0];
-                        tempBytes[i / 8] = aByte;
+                        tempBytes[i / 8] = BitConverter.GetBytes(lor)[0];
                     }
                     lstBytes.Add(tempBytes);
                     bExist = false;

@@ -605,10 +605,10 @@ namespace BatteryCharger.DeviceCommand
                     // the loop below does the waiting, every 500 ms until a read ends in '@', and
                     // gives up after 200 polls, about 100 s as erasePrintTitle waits.
                     objPort.ReadTimeout = 2000;
-                    string haha = objPort.ReadExisting();
+                    string sEraseReply = objPort.ReadExisting();
 
                     int trycount = 0;
-                    while (haha.Length == 0 || !haha.Last().Equals('@'))
+                    while (sEraseReply.Length == 0 || !sEraseReply.Last().Equals('@'))
                     {
                         if (++trycount > 200)
                         {
@@ -617,7 +617,7 @@ namespace BatteryCharger.DeviceCommand
                             return false;
                         }
                         Thread.Sleep(500);
-                        haha = objPort.ReadExisting();
+                        sEraseReply = objPort.ReadExisting();
                     }
 
                     objPort.Close();
@@ -728,13 +728,13 @@ namespace BatteryCharger.DeviceCommand
                 isStartTransmission = true;
                 string sTmpString = objPort.ReadExisting();
                 sReceiveString += sTmpString;
-                UInt16 sReceiveStringLength = 0;
+                UInt16 iRecordCount = 0;
                 // The record count sits at indexes 1 to 4 of the accumulated reply, so no
                 // percentage is raised until five characters have arrived. With a count of "0004",
                 // the third U+0013 gives 75.
                 if (!(sReceiveString.Length < 5))
                 {
-                    sReceiveStringLength = Convert.ToUInt16(sReceiveString.Substring(1, 4));
+                    iRecordCount = Convert.ToUInt16(sReceiveString.Substring(1, 4));
                 }
                 char[] arrTmpCharacter = sTmpString.ToCharArray();
                 foreach (var asciiChar in arrTmpCharacter)
@@ -747,9 +747,9 @@ namespace BatteryCharger.DeviceCommand
                     if (hexValue == BREAKLINE_CHAR)
                     {
                         iLineNumber++;
-                        if (sReceiveStringLength != 0)
+                        if (iRecordCount != 0)
                         {
-                            int percentage = Convert.ToInt16((double)iLineNumber / (double)sReceiveStringLength * 100);
+                            int percentage = Convert.ToInt16((double)iLineNumber / iRecordCount * 100);
                             if (didReceivedProgressDate != null)
                             {
                                 didReceivedProgressDate(percentage);//進度條 2021.5.5
@@ -835,13 +835,13 @@ namespace BatteryCharger.DeviceCommand
                         if (objPort.IsOpen)
                         {
                             iCMD = COMMAND_TYPE.COMMAND_TYPE_SEND_PRINT_TITLE_DATA;
-                            objPort.Write(SEND_PRINT_TITLE_TO_DEVICE_COMMAND.ToString());
+                            objPort.Write(SEND_PRINT_TITLE_TO_DEVICE_COMMAND);
                             string sReceiveString2 = objPort.ReadExisting();
                             int trycount = 0;
 
                             // The same echo handshake as sendDataToDevice, with 'p' as the
                             // expected last character.
-                            while (sReceiveString2.Length == 0 || (sReceiveString2.Last()).ToString() != SEND_PRINT_TITLE_TO_DEVICE_COMMAND.ToString())
+                            while (sReceiveString2.Length == 0 || sReceiveString2.Last().ToString() != SEND_PRINT_TITLE_TO_DEVICE_COMMAND)
                             {
                                 sReceiveString2 = objPort.ReadExisting();
                                 if (trycount > Constance.SEND_DATA_RETRY_TIMES)
@@ -857,9 +857,8 @@ namespace BatteryCharger.DeviceCommand
                                 Thread.Sleep(500);
                                 ++trycount;
                             }
-                            byte[] between = new byte[6];
-                            between = System.Text.Encoding.ASCII.GetBytes("$0000!");
-                            objPort.Write(between, 0, between.Length);
+                            byte[] arrStartFrame = System.Text.Encoding.ASCII.GetBytes("$0000!");
+                            objPort.Write(arrStartFrame, 0, arrStartFrame.Length);
 
                             sReceiveString2 = objPort.ReadExisting();
                             // Each reply is polled every 100 ms until a read holds it, for at most
@@ -903,7 +902,7 @@ namespace BatteryCharger.DeviceCommand
                                 bytes_start.CopyTo(outBytes, outBytes.Count() - 1);
                                 objPort.Write(outBytes, 0, outBytes.Length);
 
-                                int percentage = Convert.ToInt16((double)(i / (double)arrBytes.Length) * 100);
+                                int percentage = Convert.ToInt16((double)i / arrBytes.Length * 100);
                                 if (didReceivedProgressDate != null)
                                 {
                                     didReceivedProgressDate(percentage);//進度條 2021.5.5
@@ -1007,16 +1006,16 @@ namespace BatteryCharger.DeviceCommand
                 {
                     objPort.Write(ERASE_PRINT_TITLE);
                     objPort.ReadTimeout = 2000;
-                    string haha = objPort.ReadExisting();
-                    Console.WriteLine(haha);
+                    string sEraseReply = objPort.ReadExisting();
+                    Console.WriteLine(sEraseReply);
 
                     int trycount = 0;
-                    while (haha.Length == 0 || haha.Substring(haha.Length - 1) != "@")//有時erase失敗,也不當作失敗 2020.9.24
+                    while (sEraseReply.Length == 0 || sEraseReply.Substring(sEraseReply.Length - 1) != "@")//有時erase失敗,也不當作失敗 2020.9.24
                     {
                         if (trycount > 100)
                         {
                             objPort.Close();
-                            Logger.e("error device not return accept characto, response = {0}", haha);
+                            Logger.e("error device not return accept characto, response = {0}", sEraseReply);
                             if (didErrorReceivedDate != null)
                             {
                                 didErrorReceivedDate("error device not return accept charactor");
@@ -1025,8 +1024,8 @@ namespace BatteryCharger.DeviceCommand
                         }
                         ++trycount;
                         Thread.Sleep(1000);
-                        haha = objPort.ReadExisting();
-                        Console.WriteLine(haha);
+                        sEraseReply = objPort.ReadExisting();
+                        Console.WriteLine(sEraseReply);
                     }
                     objPort.Close();
                     if (didEndReceivedDate != null)
@@ -1195,7 +1194,7 @@ namespace BatteryCharger.DeviceCommand
 
                     // With startPercent 10 (12 after the bump) and three packets, progress reads
                     // 12, 41 and 70; this loop never reports 100.
-                    var percentage = startPercent + (int)((float)i / (float)totalBinLength * (100 - startPercent));
+                    var percentage = startPercent + (int)((float)i / totalBinLength * (100 - startPercent));
                     controlProgressBar(percentage);
                 }
 

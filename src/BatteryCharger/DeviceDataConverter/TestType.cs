@@ -83,7 +83,6 @@ namespace BatteryCharger.DeviceDataConverter
             }
 
             string sHtml = getReportHTML();
-            ushort htmlITAG = this.htmlITAG;
 
             foreach(var item in arrIndex)
             {
@@ -212,9 +211,7 @@ namespace BatteryCharger.DeviceDataConverter
 
         public void saveReportToFile(string sHtml)
         {
-            string sFilePath = null;
-
-            sFilePath = Functions.createApplicationFolder() + saveFileName;
+            string sFilePath = Functions.createApplicationFolder() + saveFileName;
 
             int iTagEndCount = htmlITAG;
 
@@ -319,7 +316,6 @@ namespace BatteryCharger.DeviceDataConverter
         public ushort getInsertLastId()
         {
             ushort inspectLastId = 0;
-            ushort plus = 1;
             string existHtml = getReportHTML();
 
             string sExpression = "<td[^>]+>(\\d{4})</td>";
@@ -335,7 +331,7 @@ namespace BatteryCharger.DeviceDataConverter
                 break;
             }
 
-            return (ushort)(inspectLastId + plus);
+            return (ushort)(inspectLastId + 1);
         }
 
         public bool editDataByArray(string sIndex, string sValue)
