@@ -176,8 +176,7 @@ namespace BatteryCharger
                 // and shuts the whole application down.
                 if (objDeviceCommand.isStartTransmiss)
                 {
-                    System.Diagnostics.Process[] processes;
-                    processes = Process.GetProcessesByName("BatteryTester_BT2100");
+                    System.Diagnostics.Process[] processes = Process.GetProcessesByName("BatteryTester_BT2100");
                     foreach (var p in processes)
                     {
                         p.Kill();
@@ -442,8 +441,7 @@ namespace BatteryCharger
                         // Demand throws a SecurityException if read access is denied. The catch
                         // below turns it, like the empty checks, into the generic import-failed
                         // message, and the reason goes only to the log.
-                        FileIOPermission x = new FileIOPermission(FileIOPermissionAccess.Read, UserFilePath);
-                        x.Demand();
+                        new FileIOPermission(FileIOPermissionAccess.Read, UserFilePath).Demand();
                         string encryptDataStr = File.ReadAllText(UserFilePath);
                         // An empty file, or one whose decryption yields an empty string, is
                         // rejected before any transfer or handler subscription starts.
@@ -493,7 +491,7 @@ namespace BatteryCharger
         /// <summary>
         /// 實作完成host送出封包到device動作
         /// </summary>
-        private void doEndSendDecodeData(bool iStatus)
+        private void doEndSendDecodeData(bool bReceiveStatus)
         {
             // Removing with a new delegate instance works because delegate removal matches on
             // target and method, not on instance.
@@ -508,7 +506,7 @@ namespace BatteryCharger
             }));
             string res = Translator.getCurrentValue("resSendDataSucceedTitle");
             string message = Translator.getCurrentValue("resSendDataSucceed");
-            MessageBoxResult result = MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
         /// <summary>
@@ -527,7 +525,7 @@ namespace BatteryCharger
                 }));
                 string res = Translator.getCurrentValue("resReceiveErrorTitle");
                 string message = Translator.getCurrentValue("resReceiveError") + sErrorMessage;
-                MessageBoxResult result = MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             catch (Exception ex)
             {
@@ -548,7 +546,6 @@ namespace BatteryCharger
                 ImageConnectedBar.Visibility = Visibility.Visible;
                 startReceiveButton.IsEnabled = false;
                 startReceiveButton.Opacity = 0.3;
-                ImageConnectedBar.Visibility = System.Windows.Visibility.Visible;
                 new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:icon_linking").SetBinding(canReceiveDataImage, Image.SourceProperty);
                 new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:d_error").SetBinding(canReceiveDataBorderImage, Image.SourceProperty);
                 // A new animation thread for each call. didFinishedDetection aborts it once the
@@ -625,7 +622,7 @@ namespace BatteryCharger
             }));
             string res = Translator.getCurrentValue("resDeviceNoDataTitle");
             string message = Translator.getCurrentValue("resDeviceNoData");
-            MessageBoxResult result = MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
         /// <summary>
@@ -648,7 +645,7 @@ namespace BatteryCharger
             }));
             string res = Translator.getCurrentValue("resReceiveErrorTitle");
             string message = Translator.getCurrentValue("resReceiveError") + sMessage;
-            MessageBoxResult result = MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show(message, res, MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         /// <summary>
@@ -668,10 +665,8 @@ namespace BatteryCharger
                 doEndTrasmissionImageShow();
             }));
 
-            string res = null;
-            string message = null;
-            res = Translator.getCurrentValue("resDeleteDeviceDataTitle");
-            message = Translator.getCurrentValue("resDeleteDeviceData");
+            string res = Translator.getCurrentValue("resDeleteDeviceDataTitle");
+            string message = Translator.getCurrentValue("resDeleteDeviceData");
 
             // Erasing needs two separate Yes answers. Any No skips the erase, and the screen still
             // moves to the results view.
@@ -685,11 +680,11 @@ namespace BatteryCharger
                     // information icon.
                     if (objDeviceCommand.doEraseDeviceData())
                     {
-                        result = MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataSuccess"), Translator.getCurrentValue("resDeleteDeviceDataSuccessTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataSuccess"), Translator.getCurrentValue("resDeleteDeviceDataSuccessTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
                     else
                     {
-                        result = MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataError"), Translator.getCurrentValue("resDeleteDeviceDataErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataError"), Translator.getCurrentValue("resDeleteDeviceDataErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
 
                 }

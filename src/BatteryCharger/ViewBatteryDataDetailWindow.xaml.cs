@@ -29,7 +29,7 @@ namespace BatteryCharger
         private bool isExportExcel = false;
         public UserControl uiControl = null;
         private bool bFlag = false;
-        private DeviceDataConverter.TestType iReportType;
+        private DeviceDataConverter.TestType objReportType;
         private string focusingID;
         private int focusingCursorPos;
         private Mutex objMutex;
@@ -43,7 +43,7 @@ namespace BatteryCharger
         {
             objMutex = new Mutex(false, "ViewBatteryDataDetailWindow" + testType.ToString(), out bFlag);
             InitializeComponent();
-            if ((object)testType == (object)DeviceDataConverter.TestType.warrantyCode)
+            if (testType == DeviceDataConverter.TestType.warrantyCode)
             {
                 btnAddReport.Visibility = Visibility.Visible;
             }
@@ -72,8 +72,8 @@ namespace BatteryCharger
             btnAddReport.MouseLeftButtonDown += btnMouseDown;
             SearchText.BorderBrush = null;
 
-            iReportType = testType;
-            sHtml = iReportType.getReportHTML();
+            objReportType = testType;
+            sHtml = objReportType.getReportHTML();
             wbResultView.NavigateToString(sHtml);
 
             // Script in the report page reaches these handlers through window.external.
@@ -240,7 +240,7 @@ namespace BatteryCharger
         /// </summary>
         public void didEditData(string sIndex, string sValue)
         {
-            if (!iReportType.editDataByArray(sIndex, sValue))
+            if (!objReportType.editDataByArray(sIndex, sValue))
             {
                 Logger.i("insert data error ");
             }
@@ -255,7 +255,7 @@ namespace BatteryCharger
         /// </summary>
         public void decodeWarrantyCode(string sIndex, string sValue)
         {
-            if (sValue != null && iReportType.Equals(DeviceDataConverter.TestType.warrantyCode))
+            if (sValue != null && objReportType.Equals(DeviceDataConverter.TestType.warrantyCode))
             {
                 string warrantyCodeHtml = DeviceDataConverter.TestType.warrantyCode.getTableHTML();
                 warrantyCodeHtml = TransformWarrantyCode(sValue, warrantyCodeHtml);
@@ -279,7 +279,7 @@ namespace BatteryCharger
                 foreach (Match aMatch in aRegex.Matches(theReportHtml))
                 {
                     var idindex1 = aMatch.ToString().IndexOf(">" + sIndex + "<");
-                    var idindex2 = warrantyCodeHtml.ToString().IndexOf(">" + sIndex + "<");
+                    var idindex2 = warrantyCodeHtml.IndexOf(">" + sIndex + "<");
                     // Only the part from the test-number cell onward is swapped. The existing
                     // opening <tr> and anything before the number stay as saved.
                     theReportHtml = theReportHtml.Replace(aMatch.ToString().Substring(idindex1), warrantyCodeHtml.Substring(idindex2));
@@ -312,7 +312,7 @@ namespace BatteryCharger
                 // Only the 19 data digits feed the number. The loop indexes code directly, so
                 // base36 supplies just the count.
                 char[] base36 = code.Substring(0, 19).ToArray();
-                BigInteger bigint = (BigInteger)0;
+                BigInteger bigint = 0;
                 // The loop runs from the last digit down to the first and multiplies by 36 after
                 // each digit except the first. So code[18] is the most significant digit and
                 // code[0] the least. Example: "1" followed by eighteen "0"s gives 1, while
@@ -539,13 +539,12 @@ namespace BatteryCharger
         /// </summary>
         public void didDeleteData(string[] arrIndex)
         {
-            sHtml = iReportType.deleteDataByArray(arrIndex);
+            sHtml = objReportType.deleteDataByArray(arrIndex);
             string pattern = @"<td[^>]+>(\d){4}</td>";
             Regex aRegex = new Regex(pattern, RegexOptions.IgnoreCase);
-            if (aRegex.Matches(sHtml).Count == 0 && !iReportType.Equals(DeviceDataConverter.TestType.warrantyCode))
+            if (aRegex.Matches(sHtml).Count == 0 && !objReportType.Equals(DeviceDataConverter.TestType.warrantyCode))
             {
-                ViewBatteryDataWindow temp = (ViewBatteryDataWindow)uiControl;
-                temp.doCheckFileExists();
+                ((ViewBatteryDataWindow)uiControl).doCheckFileExists();
             }
             try
             {
@@ -587,7 +586,7 @@ namespace BatteryCharger
                 }
                 else
                 {
-                    printStr = iReportType.getReportHTML();
+                    printStr = objReportType.getReportHTML();
                 }
                 printStr = doGetSelectedHtml(printStr);
                 if (printStr == "No data was selected")
@@ -624,8 +623,8 @@ namespace BatteryCharger
                 else
                 {
                     // Reread here so the export includes edits that sHtml has not picked up yet.
-                    sHtml = iReportType.getReportHTML();
-                    Constance.TEST_REPORT_COLUMN_NUMBER = iReportType.columnNumber;
+                    sHtml = objReportType.getReportHTML();
+                    Constance.TEST_REPORT_COLUMN_NUMBER = objReportType.columnNumber;
                     insertData = sHtml;
                 }
                 insertData = doGetSelectedHtml(insertData);
@@ -645,7 +644,7 @@ namespace BatteryCharger
                     dialog.Filter = Constance.IMPORT_EXPORT_FILE_EXT;
                     dialog.FilterIndex = 1;
                     if (path != null)
-                        dialog.InitialDirectory = Path.GetDirectoryName(path).ToString();
+                        dialog.InitialDirectory = Path.GetDirectoryName(path);
                     dialog.FileName = "file name";
                     dialog.OverwritePrompt = true;
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -662,7 +661,7 @@ namespace BatteryCharger
                             {
                                 string popTitle = Translator.getCurrentValue("resNoInstalledExcelTitle");
                                 string popContent = Translator.getCurrentValue("resNoInstalledExcel");
-                                var result = MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+                                MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                 Console.WriteLine("No Excel Installed");
                                 return;
                             }
@@ -678,7 +677,7 @@ namespace BatteryCharger
                                 {
                                     string popTitle = Translator.getCurrentValue("resExcelVersionTooOldTitle");
                                     string popContent = Translator.getCurrentValue("resExcelVersionTooOld");
-                                    var result = MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+                                    MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                     Console.WriteLine("Currently Excel Version too old");
                                     return;
                                 }
@@ -686,7 +685,7 @@ namespace BatteryCharger
                                 {
                                     string popTitle = Translator.getCurrentValue("resDeviceNoDataTitle");
                                     string popContent = Translator.getCurrentValue("resDeviceNoData");
-                                    var result = MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+                                    MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                     return;
                                 }
                                 showBarWindow = new ExportToExcelProgressBarWindow();
@@ -704,7 +703,7 @@ namespace BatteryCharger
                             {
                                 string popTitle = Translator.getCurrentValue("resDeviceNoDataTitle");
                                 string popContent = Translator.getCurrentValue("resDeviceNoData");
-                                var result = MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+                                MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                 return;
                             }
                             File.WriteAllText(dialog.FileName, insertData);
@@ -715,7 +714,7 @@ namespace BatteryCharger
                             {
                                 string popTitle = Translator.getCurrentValue("resDeviceNoDataTitle");
                                 string popContent = Translator.getCurrentValue("resDeviceNoData");
-                                var result = MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
+                                MessageBox.Show(popContent, popTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                                 return;
                             }
                             // Pechkin renders the HTML string to PDF bytes using default global
@@ -761,7 +760,7 @@ namespace BatteryCharger
         {
             if (bIsModify)
             {
-                sHtml = iReportType.getReportHTML();
+                sHtml = objReportType.getReportHTML();
                 bIsModify = false;
             }
             // Empty search text leaves search mode, so print and export use the full report again.
@@ -773,21 +772,21 @@ namespace BatteryCharger
             }
             else
             {
-                var cols = iReportType.htmlITAG;
+                var cols = objReportType.htmlITAG;
                 // A row is the opening <tr id...> plus htmlITAG further '>'-terminated pieces.
                 // htmlITAG must equal the number of tag ends in one row.
                 string pattern = "<tr id[^>]+>([^>]+>){" + cols + "}";
-                Regex aRegive = new Regex(pattern, RegexOptions.IgnoreCase);
-                string searchTmp = iReportType.getThemeHTML();
+                Regex aRegex = new Regex(pattern, RegexOptions.IgnoreCase);
+                string searchTmp = objReportType.getThemeHTML();
                 string searchReport = null;
                 searchTmp = searchTmp.Replace("<{$IMAGE_URL}>", Functions.EscapeToCssUrl(Constance.BATTERYTESTER_SAVE_FOLDER) + Functions.EscapeToCssUrl(Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER));
-                foreach (Match aMatch in aRegive.Matches(sHtml))
+                foreach (Match aMatch in aRegex.Matches(sHtml))
                 {
                     // Escaped so characters like '.' or '(' match literally. The match runs
                     // against the row's raw HTML, so tag names and attributes also count as hits.
-                    string argue = Regex.Escape(SearchText.Text);
-                    Regex Strregex = new Regex(argue, RegexOptions.IgnoreCase);
-                    if (Strregex.Matches(aMatch.ToString()).Count > 0)
+                    string searchPattern = Regex.Escape(SearchText.Text);
+                    Regex searchRegex = new Regex(searchPattern, RegexOptions.IgnoreCase);
+                    if (searchRegex.Matches(aMatch.ToString()).Count > 0)
                     {
                         // searchReport starts as null. With no hits it stays null, and Replace
                         // then just removes <{$CONTENT}>, leaving an empty table.
@@ -804,7 +803,7 @@ namespace BatteryCharger
 
         private void doSearchTextDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 doSearchHTML(btnSearch, null);
             }
@@ -841,9 +840,9 @@ namespace BatteryCharger
                 MessageBox.Show(Translator.getCurrentValue("resNoDataWasSelected"), "Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            string message = Translator.getCurrentValue("resDeleteDataMessageTitle");
+            string title = Translator.getCurrentValue("resDeleteDataMessageTitle");
             string content = Translator.getCurrentValue("resDeleteDataMessage");
-            MessageBoxResult result = MessageBox.Show(content, message, MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            MessageBoxResult result = MessageBox.Show(content, title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (result == MessageBoxResult.Yes)
             {
                 didDeleteData(deleteArray.ToArray());
@@ -896,14 +895,14 @@ namespace BatteryCharger
                 MessageBox.Show(Translator.getCurrentValue("resNoDataWasSelected"), "Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return "No data was selected";
             }
-            var cols = iReportType.htmlITAG;
+            var cols = objReportType.htmlITAG;
             foreach (string id in removeArrayId.ToArray())
             {
                 // Same row shape as in the search: the row's opening tag followed by htmlITAG tag
                 // ends.
                 string pattern = "<tr id=\"" + id + "\">([^>]+>){" + cols + "}";
-                Regex aRegive = new Regex(pattern, RegexOptions.IgnoreCase);
-                foreach (Match aMatch in aRegive.Matches(theHtml))
+                Regex aRegex = new Regex(pattern, RegexOptions.IgnoreCase);
+                foreach (Match aMatch in aRegex.Matches(theHtml))
                 {
                     theHtml = theHtml.Replace(aMatch.ToString(), "");
                 }

@@ -18,8 +18,7 @@ namespace BatteryCharger
         /// Holds the running import thread so that unload and dispatcher shutdown can abort it.
         /// Starting a second import replaces this reference.
         /// </summary>
-        Thread mAlertThread = null;
-        System.Windows.MessageBox mbImpoortBox = null;
+        Thread mImportThread = null;
 
         public ViewBatteryDataWindow()
         {
@@ -475,7 +474,7 @@ namespace BatteryCharger
                         // repaint the overlay and progress bar. Every control access inside it
                         // goes through Dispatcher.Invoke, because WPF controls may only be touched
                         // from the thread that created them.
-                        mAlertThread = new Thread(() =>
+                        mImportThread = new Thread(() =>
                         {
                             // Subscribe before the import starts so that progress from the very
                             // first step reaches the bar. The matching removal after the import
@@ -557,7 +556,7 @@ namespace BatteryCharger
                             // twice or keep this control referenced from the event.
                             DeviceDataConverter.TestType.didProcessImportData -= new DeviceDataConverter.TestType.didProcessImport(didProcessData);
                         });
-                        mAlertThread.Start();
+                        mImportThread.Start();
                     }
                     catch (ThreadAbortException ex)
                     {
@@ -598,10 +597,10 @@ namespace BatteryCharger
         {
             try
             {
-                if (mAlertThread != null)
+                if (mImportThread != null)
                 {
-                    mAlertThread.Abort();
-                    mAlertThread = null;
+                    mImportThread.Abort();
+                    mImportThread = null;
                 }
                 // An aborted import never reaches its own removal of the progress handler.
                 DeviceDataConverter.TestType.didProcessImportData -= new DeviceDataConverter.TestType.didProcessImport(didProcessData);
@@ -624,10 +623,10 @@ namespace BatteryCharger
         {
             try
             {
-                if (mAlertThread != null)
+                if (mImportThread != null)
                 {
-                    mAlertThread.Abort();
-                    mAlertThread = null;
+                    mImportThread.Abort();
+                    mImportThread = null;
                 }
                 // An aborted import never reaches its own removal of the progress handler.
                 DeviceDataConverter.TestType.didProcessImportData -= new DeviceDataConverter.TestType.didProcessImport(didProcessData);

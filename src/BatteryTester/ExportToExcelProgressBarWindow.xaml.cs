@@ -77,7 +77,7 @@ namespace BatteryTester
                 messageBoxText = Translator.getCurrentValue("resExportSucceed");
                 caption = Translator.getCurrentValue("resExportSucceedTitle");
 
-                MessageBoxResult mResult = MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }));
         }
         private void didErrorExport(String sMessage)
@@ -96,7 +96,7 @@ namespace BatteryTester
                 caption = Translator.getCurrentValue("resDeviceNoDataTitle");
                 messageBoxText = sMessage;
 
-                MessageBoxResult mResult = MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }));
         }
     }
