@@ -87,7 +87,7 @@ namespace BatteryCharger
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any load or parse failure leaves all strings empty, never partly filled.
                 for (int i = 0; i < STRING_COUNT; i++)

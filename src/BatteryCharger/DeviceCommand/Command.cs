@@ -518,7 +518,7 @@ namespace BatteryCharger.DeviceCommand
                         // for an empty reply. The device ID is expected in the first
                         // comma-separated field.
                         string[] arrResult = receiveStatus.Split(',');
-                        if (arrResult[0].Contains("AE10000"))
+                        if (arrResult[0].Contains(Constance.DEVICE_TYPE_NAME_AE10000))
                         {
                             Logger.i("arrResult[0]:" + arrResult[0]+ "contains AE10000");
                             try
@@ -922,7 +922,7 @@ namespace BatteryCharger.DeviceCommand
                                 }
                                 i += 96;
                             }
-                            objPort.Write("@");
+                            objPort.Write(SEND_END_TO_PRINT_TITLE_TO_DEVICE_COMMAND);
                             Thread.Sleep(50);
                             sReceiveString2 = objPort.ReadExisting();
                             trycount = 0;
@@ -1123,7 +1123,7 @@ namespace BatteryCharger.DeviceCommand
                 // to 10 tries.
                 do
                 {
-                    objPort.Write("z");
+                    objPort.Write(CHECK_DEVICE_IS_LANDAREN_COMMAND);
                     Logger.e("send z to tester");
                     btlStartAddress = ReadData(1);
                     Console.WriteLine("handshake失敗 = " + tryHandShakeCnt + "次");
